@@ -2,6 +2,9 @@ using System.Text.Json.Serialization;
 
 namespace AutoIntake.Services;
 
+/// How fetching an intake config ended.
+public enum ConfigStatus { Ok, CodeNotFound, Expired, ServerError, Malformed, NetworkError }
+
 /// The outcome of fetching an intake config: a status, the config when it worked, and optional detail.
 public sealed record ConfigResult(ConfigStatus Status, IntakeConfig? Config = null, string? Detail = null);
 

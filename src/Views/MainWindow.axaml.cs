@@ -86,13 +86,13 @@ public partial class MainWindow : Window
                 $"Code accepted: intake {result.Config!.Intake}, valid until {result.Config.Expires.ToLocalTime():g}",
             ConfigStatus.Expired =>
                 $"Code expired (intake {result.Config!.Intake}, expired {result.Config.Expires.ToLocalTime():g})",
-            ConfigStatus.NotFound => "Code not recognised",
+            ConfigStatus.CodeNotFound => "Code not recognised",
             _ => "Couldn't check the code: " + result.Detail
         });
 
         switch (result.Status)
         {
-            case ConfigStatus.NotFound:
+            case ConfigStatus.CodeNotFound:
                 await MessageWindow.Show(this, "That code didn't work",
                     "We couldn't find an upload with that code. Check it for typos and try again.\n\n" +
                     "If it still doesn't work, the code may have expired: please contact your DALNOTIX contact for a new code.");
