@@ -106,6 +106,11 @@ public partial class MainWindow : Window
                 await MessageWindow.Show(this, "Can't reach DALNOTIX",
                     "Please check your internet connection and try again.\n\n(" + result.Detail + ")");
                 return;
+            case ConfigStatus.ServerError:
+            case ConfigStatus.Malformed:
+                await MessageWindow.Show(this, "Couldn't check the code",
+                    result.Detail ?? "The DALNOTIX config service sent an answer this app can't read. Please try again later.");
+                return;
         }
 
         // The code box is cleared once the code is accepted. The name box is kept because it is

@@ -1,7 +1,9 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using AutoIntake.Views;
+using static AutoIntake.Tests.TestApp;
 
 namespace AutoIntake.Tests;
 
@@ -24,5 +26,27 @@ public class MainWindowTests
         window.CodeBox.Text = "K7QF9-XTRM2-WDPB4-H6NVZ-3J8KU";
         Dispatcher.UIThread.RunJobs();
         Assert.False(window.ContinueButton.IsEnabled);
+    }
+
+    [AvaloniaFact]
+    public async Task A_valid_code_opens_the_upload_panel_and_an_unknown_one_says_so()
+    {
+        var window = new MainWindow();
+        window.Show();
+
+        window.CodeBox.Text = "K7QF9-XTRM2-WDPB4-H6NVZ-3J8KC";
+        window.ContinueButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => window.OwnedWindows.Count > 0);
+        var message = (MessageWindow)window.OwnedWindows[0];
+        Assert.Equal("That code didn't work", message.Heading.Text);
+        message.Close();
+        Assert.True(window.CodePanel.IsVisible);
+
+        window.CodeBox.Text = ValidCode;
+        window.ContinueButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => window.UploadPanel.IsVisible);
+        Assert.False(window.CodePanel.IsVisible);
+        Assert.Contains("Sam Reyes", window.IntakeInfo.Text);
+        Assert.Contains(new DateTimeOffset(2036, 1, 1, 0, 0, 0, TimeSpan.Zero).ToLocalTime().ToString("f"), window.IntakeInfo.Text);
     }
 }

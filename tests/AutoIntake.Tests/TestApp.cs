@@ -1,15 +1,46 @@
+using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Threading;
+using AutoIntake.Services;
+using AutoIntake.Stubs;
 using AutoIntake.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
+// The stand-ins' addresses and the app's settings are process-wide.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AutoIntake.Tests;
 
-/// <summary>The app as Program builds it, drawn by Skia on the headless platform.</summary>
+/// <summary>The app as Program builds it, drawn by Skia on the headless platform, against the stand-ins.</summary>
 public static class TestApp
 {
+    public const string ValidCode = "D3MQ7-T8VXC-4PWNZ-R6KHA-92JFB";
+    public const string ExpiredCode = "E5XPR-NW4TC-8ZKQM-3HVDA-7GJ2B";
+    public static readonly string Intakes = Path.Combine(AppContext.BaseDirectory, "intakes");
+    public static string IntakeUrl = "";
+
     public static AppBuilder BuildAvaloniaApp() => Program.BuildAvaloniaApp()
         .UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    /// <summary>Keeps resume files out of the user's folders and starts the stand-ins on free ports.</summary>
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", TempDir());
+        ConfigClient.BaseUrl = IntakeUrl = IntakeApi.Start("http://127.0.0.1:0", Intakes).Urls.First();
+    }
+
+    public static string TempDir() => Directory.CreateTempSubdirectory("autointake-test-").FullName;
+
+    /// <summary>Runs the UI thread's jobs until the condition holds.</summary>
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(60); !condition(); await Task.Delay(20))
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (DateTime.UtcNow > end) throw new TimeoutException("the condition never held");
+        }
+    }
 }
