@@ -8,6 +8,8 @@ public static class Server
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.WebHost.UseUrls(url);
+        // S3 parts are 32 MiB and more.
+        builder.WebHost.ConfigureKestrel(o => o.Limits.MaxRequestBodySize = null);
         return builder.Build();
     }
 }

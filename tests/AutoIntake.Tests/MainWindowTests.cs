@@ -1,7 +1,12 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using AutoIntake.Services;
 using AutoIntake.Views;
 using static AutoIntake.Tests.TestApp;
 
@@ -48,5 +53,37 @@ public class MainWindowTests
         Assert.False(window.CodePanel.IsVisible);
         Assert.Contains("Sam Reyes", window.IntakeInfo.Text);
         Assert.Contains(new DateTimeOffset(2036, 1, 1, 0, 0, 0, TimeSpan.Zero).ToLocalTime().ToString("f"), window.IntakeInfo.Text);
+    }
+}
+
+public class SendTests
+{
+    [AvaloniaFact]
+    public async Task Dropped_files_go_up_on_Start_and_show_as_received()
+    {
+        var window = new MainWindow();
+        window.Show();
+        window.CodeBox.Text = ValidCode;
+        window.ContinueButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => window.UploadPanel.IsVisible);
+
+        var dir = TempDir();
+        File.WriteAllText(Path.Combine(dir, "one.txt"), "one");
+        File.WriteAllText(Path.Combine(dir, "two.txt"), "two");
+        var data = new DataTransfer();
+        data.Add(DataTransferItem.CreateFile((await window.StorageProvider.TryGetFolderFromPathAsync(new Uri(dir)))!));
+        window.CaptureRenderedFrame();
+        var at = window.DropZone.TranslatePoint(new Point(20, 20), window)!.Value;
+        window.DragDrop(at, RawDragEventType.DragEnter, data, DragDropEffects.Copy);
+        window.DragDrop(at, RawDragEventType.Drop, data, DragDropEffects.Copy);
+        var items = (IList<UploadItem>)window.QueueList.ItemsSource!;
+        await Until(() => items.Count == 2);
+
+        window.StartButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => window.OwnedWindows.Count > 0);
+        Assert.Equal("All done", ((MessageWindow)window.OwnedWindows[0]).Heading.Text);
+        Assert.All(items, i => Assert.Equal(ItemStatus.Done, i.Status));
+        var folder = Path.GetFileName(dir);
+        Assert.Equal([folder + "/one.txt", folder + "/two.txt"], ((List<RemoteFile>)window.RemoteList.ItemsSource!).Select(f => f.Path));
     }
 }

@@ -19,6 +19,7 @@ public static class TestApp
     public const string ExpiredCode = "E5XPR-NW4TC-8ZKQM-3HVDA-7GJ2B";
     public static readonly string Intakes = Path.Combine(AppContext.BaseDirectory, "intakes");
     public static string IntakeUrl = "";
+    public static readonly string S3Data = TempDir();
 
     public static AppBuilder BuildAvaloniaApp() => Program.BuildAvaloniaApp()
         .UseSkia()
@@ -30,7 +31,11 @@ public static class TestApp
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", TempDir());
         ConfigClient.BaseUrl = IntakeUrl = IntakeApi.Start("http://127.0.0.1:0", Intakes).Urls.First();
+        Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", S3StandIn.Start("http://127.0.0.1:0", S3Data).Urls.First());
     }
+
+    /// <summary>The bytes the S3 stand-in holds for a key of the sample intakes' bucket.</summary>
+    public static byte[] Stored(string key) => File.ReadAllBytes(Path.Combine(S3Data, "dalnotix-intake", key));
 
     public static string TempDir() => Directory.CreateTempSubdirectory("autointake-test-").FullName;
 
