@@ -510,10 +510,11 @@ public partial class MainWindow : Window
             try
             {
                 AuditLog.Write($"  sending {item.LocalPath} ({Format.Bytes(item.Size)})");
-                // The save callback is called for each uploaded part. Save throttles these calls,
-                // so the resume file is written at most every couple of seconds.
+                // The save callback runs when a multipart upload starts, when its parts are all in,
+                // and when the file is done. The first two are written at once, since the upload id
+                // must survive a crash; a finished file waits for the throttled save.
                 await _up!.UploadFileAsync(_state!, _files[item], item,
-                    () => Save(), linked.Token);
+                    () => Save(force: !_files[item].Done), linked.Token);
                 AuditLog.Write($"  done    {item.RelativePath}  {item.Size} bytes  SHA-256 {item.Sha256}");
             }
             catch (OperationCanceledException) when (item.Removed && !token.IsCancellationRequested)
