@@ -80,7 +80,7 @@ public class UploaderTests
 
         Assert.Equal(ItemStatus.Done, item.Status);
         Assert.Equal(init.UploadId, rf.UploadId);
-        Assert.Equal(original.Take(Part).Concat(File.ReadAllBytes(path).Skip(Part)), Stored(key));
+        Assert.Equal([.. original[..Part], .. File.ReadAllBytes(path)[Part..]], Stored(key));
     }
 
     [Fact]
