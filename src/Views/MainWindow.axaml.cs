@@ -215,7 +215,7 @@ public partial class MainWindow : Window
     async Task AddPaths(IEnumerable<string> paths)
     {
         // Starting a new upload after a finished batch doesn't mix the two together.
-        if (!_running && _state is not null && _items.Count > 0 &&
+        if (!_running && _state is null && _items.Count > 0 &&
             _items.All(i => i.Status == ItemStatus.Done))
             NewBatch();
 
@@ -485,7 +485,8 @@ public partial class MainWindow : Window
         var file = new ResumeFile
         {
             LocalPath = item.LocalPath, RelativePath = item.RelativePath,
-            Size = info.Length, LastWriteUtc = info.LastWriteTimeUtc
+            // A file gone since it was added keeps its listed size; its upload then fails.
+            Size = info.Exists ? info.Length : item.Size, LastWriteUtc = info.LastWriteTimeUtc
         };
         _state.Files.Add(file);
         _files[item] = file;
@@ -513,8 +514,9 @@ public partial class MainWindow : Window
                 // The save callback runs when a multipart upload starts, when its parts are all in,
                 // and when the file is done. The first two are written at once, since the upload id
                 // must survive a crash; a finished file waits for the throttled save.
-                await _up!.UploadFileAsync(_state!, _files[item], item,
-                    () => Save(force: !_files[item].Done), linked.Token);
+                var file = _files[item];
+                await _up!.UploadFileAsync(_state!, file, item,
+                    () => Save(force: !file.Done), linked.Token);
                 AuditLog.Write($"  done    {item.RelativePath}  {item.Size} bytes  SHA-256 {item.Sha256}");
             }
             catch (OperationCanceledException) when (item.Removed && !token.IsCancellationRequested)
