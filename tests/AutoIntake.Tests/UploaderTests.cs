@@ -20,9 +20,10 @@ public class UploaderTests
         AccessKeyId = "key", SecretAccessKey = "secret", Expires = DateTimeOffset.UtcNow.AddDays(1)
     };
 
-    static string MakeFile(int size)
+    /// <summary>Random bytes, so a part sent twice or out of place shows in the stored object.</summary>
+    static string RandomFile(int size)
     {
-        var path = Path.Combine(TempDir(), "file.bin");
+        var path = MakeFile(0);
         File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(size));
         return path;
     }
@@ -42,7 +43,7 @@ public class UploaderTests
         using var up = new Uploader(_cfg);
         foreach (var size in new[] { 1000, Part + 1 })
         {
-            var path = MakeFile(size);
+            var path = RandomFile(size);
             var (rf, item) = await Send(up, "s1", path, $"f{size}.bin");
 
             Assert.Equal(ItemStatus.Done, item.Status);
@@ -57,7 +58,7 @@ public class UploaderTests
     public async Task A_cut_off_multipart_upload_resumes_and_sends_only_the_missing_parts()
     {
         using var up = new Uploader(_cfg);
-        var path = MakeFile(2 * Part + 100);
+        var path = RandomFile(2 * Part + 100);
         var original = File.ReadAllBytes(path);
         var key = up.SessionPrefix("s1") + "big.bin";
 
@@ -87,7 +88,7 @@ public class UploaderTests
     public async Task The_manifest_signs_a_session_off_once_and_the_listing_groups_by_session()
     {
         using var up = new Uploader(_cfg);
-        var (_, sent) = await Send(up, "s1", MakeFile(10), "docs/a.txt");
+        var (_, sent) = await Send(up, "s1", RandomFile(10), "docs/a.txt");
         var failed = new UploadItem { RelativePath = "docs/b.txt", Status = ItemStatus.Failed, Error = "the file can't be found any more" };
         var state = new ResumeState { Intake = "test", Session = "s1", Uploader = "Ann Lee" };
         await up.WriteManifestAsync(state, [sent, failed], default);
@@ -99,8 +100,8 @@ public class UploaderTests
         Assert.Equal(["docs/b.txt"], manifest.Failed.Select(f => f.Path));
         Assert.Equal("Ann Lee", manifest.Uploader);
 
-        await Send(up, "s2", MakeFile(20), "c d.txt");
-        await Send(up, "s2", MakeFile(30), "_notes.txt");
+        await Send(up, "s2", RandomFile(20), "c d.txt");
+        await Send(up, "s2", RandomFile(30), "_notes.txt");
         var (sessions, files) = await up.ListAsync();
 
         Assert.Equal([("s2", false, 1, 20L), ("s1", true, 1, 10L)], sessions.Select(s => (s.Session, s.Complete, s.Count, s.Size)));
