@@ -216,7 +216,7 @@ public partial class MainWindow : Window
     {
         // Starting a new upload after a finished batch doesn't mix the two together.
         if (!_running && _state is null && _items.Count > 0 &&
-            _items.All(i => i.Status == ItemStatus.Done))
+            _items.All(i => i.Status is ItemStatus.Done or ItemStatus.Failed))
             NewBatch();
 
         var added = 0;
@@ -608,8 +608,10 @@ public partial class MainWindow : Window
 
     void UpdateButtons()
     {
-        var anyFailed = !_running && _items.Any(i => i.Status == ItemStatus.Failed);
-        StartButton.IsEnabled = !_running && _items.Count > 0 && _items.Any(i => i.Status != ItemStatus.Done);
+        // Failed rows with no session held are a finished session's: only new files start the next one.
+        var finished = _state is null && _items.Any(i => i.Status == ItemStatus.Failed);
+        var anyFailed = !_running && !finished && _items.Any(i => i.Status == ItemStatus.Failed);
+        StartButton.IsEnabled = !_running && !finished && _items.Count > 0 && _items.Any(i => i.Status != ItemStatus.Done);
         // Any Cancelled item means a paused run, so the button offers to continue it.
         StartButton.Content = _items.Any(i => i.Status == ItemStatus.Cancelled) && !_running ? "Continue upload" : "Start upload";
         CancelButton.IsVisible = _running;

@@ -234,5 +234,9 @@ public class UploadPanelTests
         var manifest = StoredManifest(Items(window)[0]);
         Assert.Equal(["a.txt"], manifest.Files.Select(f => f.Path));
         Assert.Equal(["b.txt"], manifest.Failed.Select(f => f.Path));
+        Assert.False(window.RetryButton.IsVisible || window.FinishButton.IsVisible || window.StartButton.IsEnabled);
+
+        await Drop(window, 1, MakeFile(5, "c.txt"));
+        Assert.Equal("c.txt", Items(window)[0].RelativePath);
     }
 }
