@@ -215,8 +215,7 @@ public partial class MainWindow : Window
     async Task AddPaths(IEnumerable<string> paths)
     {
         // Starting a new upload after a finished batch doesn't mix the two together.
-        if (!_running && _state is null && _items.Count > 0 &&
-            _items.All(i => i.Status is ItemStatus.Done or ItemStatus.Failed))
+        if (BatchFinished)
             NewBatch();
 
         var added = 0;
@@ -328,6 +327,10 @@ public partial class MainWindow : Window
         UpdateButtons();
         UpdateTotals();
     }
+
+    /// <summary>No session is held and every row is Done or Failed: Finish has run on this list.</summary>
+    bool BatchFinished => !_running && _state is null && _items.Count > 0 &&
+                          _items.All(i => i.Status is ItemStatus.Done or ItemStatus.Failed);
 
     /// <summary>Clears the finished list so that new files start a fresh upload session.</summary>
     void NewBatch()
@@ -608,8 +611,8 @@ public partial class MainWindow : Window
 
     void UpdateButtons()
     {
-        // Failed rows with no session held are a finished session's: only new files start the next one.
-        var finished = _state is null && _items.Any(i => i.Status == ItemStatus.Failed);
+        // A finished batch's rows, failed ones too, start nothing: only new files start the next session.
+        var finished = BatchFinished;
         var anyFailed = !_running && !finished && _items.Any(i => i.Status == ItemStatus.Failed);
         StartButton.IsEnabled = !_running && !finished && _items.Count > 0 && _items.Any(i => i.Status != ItemStatus.Done);
         // Any Cancelled item means a paused run, so the button offers to continue it.
