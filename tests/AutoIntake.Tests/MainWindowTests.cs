@@ -158,7 +158,8 @@ public class UploadPanelTests
 
         Click(window.CancelButton);
         await Answer(window, "Pause the upload?");
-        await Until(() => window.StartButton.Content is "Continue upload");
+        await Until(() => window.OverallText.Text?.StartsWith("Paused") == true);
+        Assert.Equal("Continue upload", window.StartButton.Content);
         Assert.Equal(ItemStatus.Cancelled, Items(window)[0].Status);
         Assert.False(ResumeStore.Load("demo-2026-001")!.Files[0].Done);
         Assert.Contains("Upload paused", File.ReadAllText(AuditLog.Path));
