@@ -196,11 +196,13 @@ public sealed class Uploader : IDisposable
         var etags = new List<Task>();
         for (var n = 1; n <= partCount; n++)
         {
-            if (done.ContainsKey(n)) continue;
+            // done is read under the same lock the part tasks write it under.
+            lock (done) if (done.ContainsKey(n)) continue;
             var partNumber = n;
             // The slot is taken before the task is started, so at most ParallelParts reads and
             // requests are open at once. The loop blocks here instead of queueing every part.
             await _slots.WaitAsync(ct);
+            // The task is not given ct: cancelled before it started, it would never release its slot.
             etags.Add(Task.Run(async () =>
             {
                 try
@@ -230,7 +232,7 @@ public sealed class Uploader : IDisposable
                     item.BytesSent = Interlocked.Read(ref sent) + inFlight.Sum();
                 }
                 finally { _slots.Release(); }
-            }, ct));
+            }, CancellationToken.None));
         }
         // If any part fails, this throws and Complete is never reached. The UploadId and the parts
         // already accepted stay, so the next run resumes from them.
@@ -251,7 +253,9 @@ public sealed class Uploader : IDisposable
             }, ct);
         }
         catch (AmazonS3Exception ex) when (ex.StatusCode == HttpStatusCode.PreconditionFailed)
-        { /* the same key already exists, so this is not the run that completed it */ }
+        { // the same key already exists, so this is not the run that completed it: drop this run's parts
+            await AbortAsync(key, rf.UploadId);
+        }
         item.BytesSent = rf.Size;
     }
 
