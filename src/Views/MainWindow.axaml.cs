@@ -614,7 +614,8 @@ public partial class MainWindow : Window
         // A finished batch's rows, failed ones too, start nothing: only new files start the next session.
         var finished = BatchFinished;
         var anyFailed = !_running && !finished && _items.Any(i => i.Status == ItemStatus.Failed);
-        StartButton.IsEnabled = !_running && !finished && _items.Count > 0 && _items.Any(i => i.Status != ItemStatus.Done);
+        // A held session with every file Done still needs Start: its marking finished failed or was paused.
+        StartButton.IsEnabled = !_running && !finished && _items.Count > 0 && (_state is not null || _items.Any(i => i.Status != ItemStatus.Done));
         // Any Cancelled item means a paused run, so the button offers to continue it.
         StartButton.Content = _items.Any(i => i.Status == ItemStatus.Cancelled) && !_running ? "Continue upload" : "Start upload";
         CancelButton.IsVisible = _running;

@@ -90,6 +90,15 @@ public class UploadPanelTests
         await Drop(window, 2, dir);
 
         Click(window.StartButton);
+        // A marker already stored makes marking the session finished fail: Start tries it again,
+        // and files added meanwhile join the unfinished session.
+        var first = Items(window)[0];
+        var marker = MakeFile(0, "_COMPLETE.json", Path.Combine(S3Data, "dalnotix-intake", first.Key![..^first.RelativePath.Length]));
+        await Answer(window, "Almost done");
+        Assert.True(window.StartButton.IsEnabled);
+        await Drop(window, 3, MakeFile(6, "late.txt"));
+        File.Delete(marker);
+        Click(window.StartButton);
         await Answer(window, "All done");
         Assert.All(Items(window), i => Assert.Equal(ItemStatus.Done, i.Status));
         var folder = Path.GetFileName(dir);
