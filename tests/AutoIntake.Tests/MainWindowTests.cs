@@ -92,8 +92,7 @@ public class UploadPanelTests
         Click(window.StartButton);
         // A marker already stored makes marking the session finished fail: Start tries it again,
         // and files added meanwhile join the unfinished session.
-        var first = Items(window)[0];
-        var marker = MakeFile(0, "_COMPLETE.json", Path.Combine(S3Data, "dalnotix-intake", first.Key![..^first.RelativePath.Length]));
+        var marker = MakeFile(0, MarkerKey(Items(window)[0]), Bucket);
         await Answer(window, "Almost done");
         Assert.True(window.StartButton.IsEnabled);
         await Drop(window, 3, MakeFile(6, "late.txt"));

@@ -40,11 +40,16 @@ public static class TestApp
         Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", S3StandIn.Start("http://127.0.0.1:0", S3Data).Urls.First());
     }
 
-    /// <summary>The bytes the S3 stand-in holds for a key of the sample intakes' bucket.</summary>
-    public static byte[] Stored(string key) => File.ReadAllBytes(Path.Combine(S3Data, "dalnotix-intake", key));
+    /// <summary>Where the S3 stand-in keeps the sample intakes' bucket.</summary>
+    public static readonly string Bucket = Path.Combine(S3Data, "dalnotix-intake");
 
-    public static Manifest StoredManifest(UploadItem sent) => JsonSerializer.Deserialize(
-        Stored(sent.Key![..(sent.Key!.Length - sent.RelativePath.Length)] + "_COMPLETE.json"), AppJson.Default.Manifest)!;
+    /// <summary>The bytes the S3 stand-in holds for a key of the sample intakes' bucket.</summary>
+    public static byte[] Stored(string key) => File.ReadAllBytes(Path.Combine(Bucket, key));
+
+    /// <summary>The key of the finished marker of the session this row was sent in.</summary>
+    public static string MarkerKey(UploadItem sent) => sent.Key![..^sent.RelativePath.Length] + "_COMPLETE.json";
+
+    public static Manifest StoredManifest(UploadItem sent) => JsonSerializer.Deserialize(Stored(MarkerKey(sent)), AppJson.Default.Manifest)!;
 
     /// <summary>A file of the given size, written sparse so big ones cost no time.</summary>
     public static string MakeFile(long size, string name = "file.bin", string? dir = null)
