@@ -185,7 +185,7 @@ public sealed class Uploader : IDisposable
         item.BytesSent = done.Keys.Where(n => n <= partCount).Sum(n => (long)PartLength(rf, n, partCount));
         // If a previous run read this file all the way through, that completed hash is still good: reading it again would only
         // spend the disk's bandwidth before the same bytes start going up.
-        var whole = rf.Sha256 != null ? Task.FromResult(rf.Sha256) : Task.Run(() => HashFile(rf.LocalPath, ct), ct);
+        var fileHash = rf.Sha256 != null ? Task.FromResult(rf.Sha256) : Task.Run(() => HashFile(rf.LocalPath, ct), ct);
 
         // inFlight[n] is how far part n's request has got, so the whole-item number is the sum of what is already done
         // plus the live edge of each part still in the air.
@@ -193,7 +193,7 @@ public sealed class Uploader : IDisposable
         // This is a local copy on purpose. The part tasks add to it with Interlocked, and
         // item.BytesSent is rebuilt from it plus the live inFlight edges.
         var sent = item.BytesSent; // bytes S3 has accepted so far, including parts this run skipped
-        var etags = new List<Task>();
+        var partTasks = new List<Task>();
         for (var n = 1; n <= partCount; n++)
         {
             // done is read under the same lock the part tasks write it under.
@@ -203,7 +203,7 @@ public sealed class Uploader : IDisposable
             // requests are open at once. The loop blocks here instead of queueing every part.
             await _slots.WaitAsync(ct);
             // The task is not given ct: cancelled before it started, it would never release its slot.
-            etags.Add(Task.Run(async () =>
+            partTasks.Add(Task.Run(async () =>
             {
                 try
                 {
@@ -236,11 +236,11 @@ public sealed class Uploader : IDisposable
         }
         // If any part fails, this throws and Complete is never reached. The UploadId and the parts
         // already accepted stay, so the next run resumes from them.
-        await Task.WhenAll(etags);
+        await Task.WhenAll(partTasks);
 
         // The hash ran alongside the parts. It is saved before Complete, so a crash after this
         // point does not need the file read again.
-        rf.Sha256 = await whole;
+        rf.Sha256 = await fileHash;
         save();
 
         try
