@@ -182,7 +182,7 @@ public sealed class Uploader : IDisposable
 
         // Parts numbered above partCount are left out, so a part list from S3 that is longer than
         // this plan cannot push the progress past the file size.
-        item.BytesSent = done.Keys.Where(n => n <= partCount).Sum(n => (long)PartLength(rf, n, partCount));
+        item.BytesSent = done.Keys.Where(n => n <= partCount).Sum(n => PartLength(rf, n, partCount));
         // If a previous run read this file all the way through, that completed hash is still good: reading it again would only
         // spend the disk's bandwidth before the same bytes start going up.
         var fileHash = rf.Sha256 != null ? Task.FromResult(rf.Sha256) : Task.Run(() => HashFile(rf.LocalPath, ct), ct);
@@ -218,7 +218,7 @@ public sealed class Uploader : IDisposable
                     {
                         // TransferredBytes is the running total for this part's request, not a
                         // delta. That is why it is stored with Exchange instead of being added.
-                        Interlocked.Exchange(ref inFlight[partNumber], Convert.ToInt64(e.TransferredBytes));
+                        Interlocked.Exchange(ref inFlight[partNumber], e.TransferredBytes);
                         item.BytesSent = Interlocked.Read(ref sent) + inFlight.Sum();
                     };
                     var resp = await _s3.UploadPartAsync(req, ct);
