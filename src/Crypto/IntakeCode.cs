@@ -53,9 +53,9 @@ public static class IntakeCode
     public static byte[] Decrypt(string normalized, ReadOnlySpan<byte> blob)
     {
         // The minimum is 48 bytes: magic, salt, nonce and tag with empty ciphertext.
-        if (blob.Length < Magic.Length + 16 + 12 + 16 || !blob[..4].SequenceEqual(Magic))
+        if (blob.Length < Magic.Length + 16 + 12 + 16 || !blob[..Magic.Length].SequenceEqual(Magic))
             throw new CryptographicException("not an AutoIntake config");
-        var salt = blob.Slice(4, 16);
+        var salt = blob.Slice(Magic.Length, 16);
         var nonce = blob.Slice(20, 12);
         // Layout is magic 4, salt 16, nonce 12, ciphertext, tag 16; for example, a 100-byte blob
         // holds 52 ciphertext bytes.
