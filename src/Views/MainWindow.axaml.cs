@@ -692,7 +692,7 @@ public partial class MainWindow : Window
         e.Cancel = true;
         // A held session counts as unfinished even when every item is Done, since Finish clears
         // _state only after success.
-        var unfinished = _running || (!_running && _items.Any(i => i.Status != ItemStatus.Done)) || _state is not null;
+        var unfinished = _running || _items.Any(i => i.Status != ItemStatus.Done) || _state is not null;
         var message = _running
             ? "Files are still uploading. If you quit now, the upload pauses: start the app " +
               "again later with the same code to finish it (parts that already arrived aren't sent again)."
