@@ -614,8 +614,9 @@ public partial class MainWindow : Window
         // A finished batch's rows, failed ones too, start nothing: only new files start the next session.
         var finished = BatchFinished;
         var anyFailed = !_running && !finished && _items.Any(i => i.Status == ItemStatus.Failed);
-        // A held session with every file Done still needs Start: its marking finished failed or was paused.
-        StartButton.IsEnabled = !_running && !finished && _items.Count > 0 && (_state is not null || _items.Any(i => i.Status != ItemStatus.Done));
+        // Outside a finished batch there is work for Start: files not yet Done, or a held session whose
+        // files are all Done but whose marking finished failed or was paused.
+        StartButton.IsEnabled = !_running && !finished && _items.Count > 0;
         // Any Cancelled item means a paused run, so the button offers to continue it.
         StartButton.Content = _items.Any(i => i.Status == ItemStatus.Cancelled) && !_running ? "Continue upload" : "Start upload";
         CancelButton.IsVisible = _running;
